@@ -8,8 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Animation;
-using PstConverter.Services;
-using PstConverter.Licensing;
 using Microsoft.Web.WebView2.Core;
 
 namespace PstConverter.Desktop;
@@ -90,37 +88,7 @@ public partial class MainWindow : Window
                         if (!string.IsNullOrEmpty(decodedPath) && File.Exists(decodedPath))
                         {
                             var deferral = e.GetDeferral();
-                            _ = Task.Run(() =>
-                            {
-                                try
-                                {
-                                    string body;
-                                    Console.WriteLine($"[Folders] Opening file: {decodedPath}");
-                                    using (var fileStream = new FileStream(decodedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                                    using (var personalStorage = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(fileStream))
-                                    {
-                                        var folders = EnumerateFolders(personalStorage).ToList();
-                                        Console.WriteLine($"[Folders] Found {folders.Count} folders.");
-                                        body = System.Text.Json.JsonSerializer.Serialize(folders);
-                                    }
-                                    base.Dispatcher.Invoke(() =>
-                                    {
-                                        e.Response = env.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(body)), 200, "OK", "Content-Type: application/json\r\nAccess-Control-Allow-Origin: *");
-                                    });
-                                }
-                                catch (Exception ex)
-                                {
-                                    base.Dispatcher.Invoke(() =>
-                                    {
-                                        string err = "{\"error\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(ex.Message) + "\"}";
-                                        e.Response = env.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(err)), 500, "Internal Server Error", "Content-Type: application/json\r\nAccess-Control-Allow-Origin: *");
-                                    });
-                                }
-                                finally
-                                {
-                                    deferral.Complete();
-                                }
-                            });
+                            _ = Task.Run(() => LoadFoldersAction(decodedPath, e, env, deferral));
                             return;
                         }
 
@@ -228,6 +196,7 @@ public partial class MainWindow : Window
                             _finalStartDate = startDate;
                             _finalEndDate = endDate;
                             _finalTargetEntryIds = targetEntryIds;
+                            _finalLocalPath = localPath;
 
                             base.Dispatcher.Invoke(() => StartConversion());
                             

@@ -1,8 +1,6 @@
 using Aspose.Email.Mapi;
 using Aspose.Words;
 using Microsoft.Win32;
-using PstConverter.Logic;
-using PstConverter.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -502,7 +500,7 @@ namespace PstConverter.Desktop
                         // the conversion do not reach the catch below.
                         _ = Dispatcher.Invoke(async () =>
                         {
-                            await HandleConversionRequestAsync(inputPath, format, splitSize, mailNaming, calNaming, itemTypes, folderId, skipDeleted, excludeEmpty, startDate, endDate, targetEntryIds);
+                            await RunExportAsync(inputPath, format, skipDeleted, excludeEmpty, splitSize, folderId, startDate, endDate, itemTypes, mailNaming, calNaming, targetEntryIds);
                         });
                     }
                 }

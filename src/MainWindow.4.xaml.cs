@@ -17,7 +17,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Resources;
 using System.Windows.Shapes;
 using Aspose.Email;
-using Aspose.Email.Exchange;
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using Aspose.Words;
@@ -223,7 +222,7 @@ namespace PstConverter.Desktop
                                 else if (fmt == "HTML" || fmt == "HTM") msg.Save(ms, SaveOptions.DefaultHtml);
                                 else if (fmt == "MHTML" || fmt == "MHT")
                                 {
-                                    var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeaders | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
+                                    var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeader | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
                                     msg.Save(ms, opts);
                                 }
                                 else if (fmt == "MBOX")
@@ -294,7 +293,7 @@ namespace PstConverter.Desktop
                                     using (var docMs = new MemoryStream())
                                     {
                                         // Render the message as MHTML in memory and convert it with Aspose.Words
-                                        var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeaders | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
+                                        var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeader | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
                                         // The message is rendered as MHTML and reloaded with
                                         // Aspose.Words. The resource callback controls how
                                         // external resources referenced in the HTML are handled

@@ -16,14 +16,18 @@ using Aspose.Email;
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using PstConverter.Desktop;
-using Aspose.Email.PersonalInfo;
 
 namespace PstConverter.Desktop {
     public partial class MainWindow : Window {
+        private WebView2 webView;
+        private bool _contentLoaded;
+
         public void InitializeComponent() {
             if (_contentLoaded) return;
             _contentLoaded = true;
 
+            Title = "Solrevo OST Viewer";
+            AllowDrop = true;
             DragEnter += Window_DragEnter;
             Drop += Window_Drop;
 

@@ -91,7 +91,7 @@ namespace PstConverter.Desktop
                         // SharedData is listed last. Yammer is added only if no listed name
                         // already contains "Yammer", ignoring case, so it is not shown twice.
                         bool alreadyListed = foldersList.Any(f => 
-                            (f as dynamic)?.displayName?.ToString().IndexOf("Yammer", StringComparison.OrdinalIgnoreCase) >= 0);
+                            (f as dynamic)?.name?.ToString().IndexOf("Yammer", StringComparison.OrdinalIgnoreCase) >= 0);
                         if (!alreadyListed)
                         {
                             foldersList.Add(MapFolder(yammerFolder));
@@ -132,6 +132,31 @@ namespace PstConverter.Desktop
                     deferral.Complete();
                 }
             });
+        }
+
+        // The options of the last export/convert-to-pst request, set by OnWebResourceRequested for
+        // StartConversion.
+        private string _finalInputPath;
+        private string _finalFormat;
+        private long _finalSplitSizeMb;
+        private bool _finalSkipDeleted;
+        private bool _finalExcludeEmpty;
+        private string _finalMailNaming;
+        private string _finalCalendarNaming;
+        private string _finalItemTypes;
+        private string _finalFolderId;
+        private DateTime? _finalStartDate;
+        private DateTime? _finalEndDate;
+        private HashSet<string> _finalTargetEntryIds;
+        private string _finalLocalPath;
+
+        /// <summary>
+        /// Starts the export that the last request described. It is queued rather than run, so the
+        /// request gets its answer before the dialogs and the progress window open.
+        /// </summary>
+        private void StartConversion()
+        {
+            Dispatcher.BeginInvoke(new Action(() => LaunchNativeExportProgressModal(_finalLocalPath, _finalFormat, _finalInputPath, _finalSkipDeleted, _finalExcludeEmpty, _finalSplitSizeMb, _finalFolderId, _finalStartDate, _finalEndDate, _finalItemTypes, _finalTargetEntryIds, _finalMailNaming, _finalCalendarNaming)));
         }
 
         private async void LaunchNativeExportProgressModal(string localPath, string finalFormat, string finalInputPath, bool finalSkipDeleted, bool finalExcludeEmpty, long finalSplitSizeMb, string finalFolderId, DateTime? finalStartDate, DateTime? finalEndDate, string finalItemTypes, HashSet<string> finalTargetEntryIds, string finalMailNaming, string finalCalendarNaming)

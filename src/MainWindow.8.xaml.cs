@@ -25,10 +25,10 @@ namespace PstConverter.Desktop
             string finalFolderId,
             DateTime? finalStartDate,
             DateTime? finalEndDate,
-            List<string> finalItemTypes,
+            string finalItemTypes,
             string finalMailNaming,
             string finalCalendarNaming,
-            List<string> finalTargetEntryIds)
+            HashSet<string> finalTargetEntryIds)
         {
             string resolvedInputPath = finalInputPath;
             // A missing or empty source path falls back to a file picker. If the user cancels it,

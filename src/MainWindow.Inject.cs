@@ -8,7 +8,7 @@ using Aspose.Email.Storage.Pst;
 
 namespace PstConverter.Desktop
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : System.Windows.Window
     {
         private partial class PstSplitContext : IDisposable
         {

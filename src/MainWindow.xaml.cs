@@ -9,10 +9,8 @@ using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Aspose.Email.Storage.Pst;
-using Aspose.Email.Outlook;
 using Lib;
 using System.Runtime;
-using PstConverter.Core;
 using LicenseApi;
 using System.Text.Json.Serialization;
 using System.Text.Json.Nodes;
@@ -440,6 +438,18 @@ public partial class MainWindow : Window
         // Null means no Yammer folder was found within two levels of the root.
         return null;
     }
+    // Depth-first search of the tree under root for the folder with that entry id; null if none.
+    private FolderInfo FindFolderById(FolderInfo root, string id)
+    {
+        if (root.EntryIdString == id) return root;
+        foreach (var sub in root.EnumerateFolders())
+        {
+            var found = FindFolderById(sub, id);
+            if (found != null) return found;
+        }
+        return null;
+    }
+
     /// <summary>
     /// Recursively builds the whole folder tree, with children sorted by display name. The unread
     /// count is emitted under both "unread" and "unreadCount".
