@@ -8,7 +8,11 @@ namespace PstConverter.Desktop
         [STAThread]
         public static void Main()
         {
-            new Application().Run(new MainWindow());
+            // The window is made once the application runs, as StartupUri would, so its async start
+            // continues on the UI thread.
+            var app = new Application();
+            app.Startup += (sender, e) => new MainWindow().Show();
+            app.Run();
         }
     }
 }
