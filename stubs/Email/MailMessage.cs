@@ -63,7 +63,7 @@ namespace Aspose.Email
         {
             Name = attachment.LongFileName ?? attachment.FileName ?? attachment.DisplayName ?? "attachment";
             ContentType = new System.Net.Mime.ContentType(MimeTypes.GetMimeType(Name));
-            Data = attachment.BinaryData ?? attachment.ObjectData?.Data ?? Array.Empty<byte>();
+            Data = attachment.Data ?? Array.Empty<byte>();
             ContentId = attachment.ContentId?.Trim('<', '>');
             ContentLocation = attachment.ContentLocation;
         }

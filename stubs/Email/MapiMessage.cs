@@ -275,6 +275,8 @@ namespace Aspose.Email.Mapi
         public byte[] BinaryData { get; set; }
         // An embedded object's bytes, such as an attached message.
         public MapiObjectData ObjectData { get; set; }
+        // The attachment's bytes, whichever of the two holds them.
+        internal byte[] Data => BinaryData ?? ObjectData?.Data;
 
         [JsonInclude] internal string ContentId { get; set; }
         [JsonInclude] internal string ContentLocation { get; set; }
@@ -287,7 +289,7 @@ namespace Aspose.Email.Mapi
             get
             {
                 var properties = new MapiPropertyCollection();
-                properties.Set(MapiPropertyTag.PR_ATTACH_SIZE, (long?)(BinaryData ?? ObjectData?.Data)?.Length);
+                properties.Set(MapiPropertyTag.PR_ATTACH_SIZE, (long?)Data?.Length);
                 properties.Set(MapiPropertyTag.PR_ATTACH_CONTENT_ID_W, ContentId);
                 properties.Set(MapiPropertyTag.PR_ATTACH_CONTENT_LOCATION_W, ContentLocation);
                 properties.Set(MapiPropertyTag.PR_ATTACHMENT_HIDDEN, Hidden);
@@ -298,7 +300,7 @@ namespace Aspose.Email.Mapi
 
         public void Save(Stream stream)
         {
-            var data = BinaryData ?? ObjectData?.Data ?? Array.Empty<byte>();
+            var data = Data ?? Array.Empty<byte>();
             stream.Write(data, 0, data.Length);
         }
     }
