@@ -526,7 +526,7 @@ public partial class MainWindow : Window
                                 }
                                 finally
                                 {
-                                    deferral.Complete();
+                                    base.Dispatcher.Invoke(() => deferral.Complete());
                                 }
                             });
                             return;
@@ -621,7 +621,7 @@ public partial class MainWindow : Window
                                         att
                                     );
 
-                                    e.Response = env.CreateWebResourceResponse(new MemoryStream(GetAttachmentBytes(att)), 200, "OK", $"Content-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=\"{System.Web.HttpUtility.UrlEncode(fName)}\"\r\nAccess-Control-Allow-Origin: *");
+                                    e.Response = env.CreateWebResourceResponse(new MemoryStream(GetAttachmentBytes(att)), 200, "OK", $"Content-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=\"{Uri.EscapeDataString(fName)}\"\r\nAccess-Control-Allow-Origin: *");
                                     return;
                                 }
                             }
@@ -724,7 +724,7 @@ public partial class MainWindow : Window
                                         }
 
                                         byte[] zipBytes = memoryStream.ToArray();
-                                        e.Response = env.CreateWebResourceResponse(new MemoryStream(zipBytes), 200, "OK", $"Content-Type: application/zip\r\nContent-Disposition: attachment; filename=\"{System.Web.HttpUtility.UrlEncode(zipFileName)}\"\r\nAccess-Control-Allow-Origin: *");
+                                        e.Response = env.CreateWebResourceResponse(new MemoryStream(zipBytes), 200, "OK", $"Content-Type: application/zip\r\nContent-Disposition: attachment; filename=\"{Uri.EscapeDataString(zipFileName)}\"\r\nAccess-Control-Allow-Origin: *");
                                         return;
                                     }
                                 }

@@ -152,11 +152,12 @@ namespace PstConverter.Desktop
 
         /// <summary>
         /// Starts the export that the last request described. It is queued rather than run, so the
-        /// request gets its answer before the dialogs and the progress window open.
+        /// request gets its answer before the dialogs and the progress window open; the values are
+        /// handed over now, so a later request cannot change the export that this one queued.
         /// </summary>
         private void StartConversion()
         {
-            Dispatcher.BeginInvoke(new Action(() => LaunchNativeExportProgressModal(_finalLocalPath, _finalFormat, _finalInputPath, _finalSkipDeleted, _finalExcludeEmpty, _finalSplitSizeMb, _finalFolderId, _finalStartDate, _finalEndDate, _finalItemTypes, _finalTargetEntryIds, _finalMailNaming, _finalCalendarNaming)));
+            Dispatcher.BeginInvoke(new Action<string, string, string, bool, bool, long, string, DateTime?, DateTime?, string, HashSet<string>, string, string>(LaunchNativeExportProgressModal), _finalLocalPath, _finalFormat, _finalInputPath, _finalSkipDeleted, _finalExcludeEmpty, _finalSplitSizeMb, _finalFolderId, _finalStartDate, _finalEndDate, _finalItemTypes, _finalTargetEntryIds, _finalMailNaming, _finalCalendarNaming);
         }
 
         private async void LaunchNativeExportProgressModal(string localPath, string finalFormat, string finalInputPath, bool finalSkipDeleted, bool finalExcludeEmpty, long finalSplitSizeMb, string finalFolderId, DateTime? finalStartDate, DateTime? finalEndDate, string finalItemTypes, HashSet<string> finalTargetEntryIds, string finalMailNaming, string finalCalendarNaming)
