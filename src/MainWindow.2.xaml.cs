@@ -239,6 +239,7 @@ public partial class MainWindow : Window
                                 if (dlg.ShowDialog() == true)
                                 {
                                     _selectedOstPath = dlg.FileName;
+                                    decodedPath = dlg.FileName;
                                 }
                             });
                         }
@@ -321,7 +322,7 @@ public partial class MainWindow : Window
                                                 workAddress = contactInfo?.PhysicalAddresses?.WorkAddress?.Address ?? "",
                                                 homeAddress = contactInfo?.PhysicalAddresses?.HomeAddress?.Address ?? "",
                                                 otherAddress = contactInfo?.PhysicalAddresses?.OtherAddress?.Address ?? "",
-                                                notes = contactInfo?.PersonalInfo?.PersonalHomePage ?? ""
+                                                notes = msg.Body ?? ""
                                             };
                                         }
 
@@ -693,7 +694,7 @@ public partial class MainWindow : Window
                                                 for (int i = 0; i < msg.Attachments.Count; i++)
                                                 {
                                                     var att = msg.Attachments[i];
-                                                    string fileName = att.LongFileName ?? att.DisplayName ?? $"attachment_{i}";
+                                                    string fileName = !string.IsNullOrEmpty(att.LongFileName) ? att.LongFileName : !string.IsNullOrEmpty(att.DisplayName) ? att.DisplayName : $"attachment_{i}";
                                                     string safeFileName = string.Join("_", fileName.Split(Path.GetInvalidFileNameChars()));
                                                     string entryPath = $"Attachments/{safeFileName}";
 

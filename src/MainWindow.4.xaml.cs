@@ -208,128 +208,129 @@ namespace PstConverter.Desktop
                         string fileInZipPath = $"{pathInContainer}{entryName}_{uniqueSuffix}.{ext}";
 
 
-                        // Output is built fully in a MemoryStream and then copied to the entry. If
+                        // Output is built fully in a MemoryStream, and the entry is made only
+                        // once that has worked, so a format that throws leaves no empty entry. If
                         // nothing is written, as with ICS for a non-calendar item, the entry is
                         // left empty.
-                        using (var writer = archive.CreateEntry(fileInZipPath).Open())
+                        // Save to temp memory stream to handle some format needs
+                        using (var ms = new MemoryStream())
                         {
-                            // Save to temp memory stream to handle some format needs
-                            using (var ms = new MemoryStream())
+                            string fmt = format.ToUpper();
+                            if (fmt == "EML") { SaveAsEmlWithRichFormatting(msg, ms); }
+                            else if (fmt == "MSG") msg.Save(ms, SaveOptions.DefaultMsgUnicode);
+                            else if (fmt == "HTML" || fmt == "HTM") msg.Save(ms, SaveOptions.DefaultHtml);
+                            else if (fmt == "MHTML" || fmt == "MHT")
                             {
-                                string fmt = format.ToUpper();
-                                if (fmt == "EML") { SaveAsEmlWithRichFormatting(msg, ms); }
-                                else if (fmt == "MSG") msg.Save(ms, SaveOptions.DefaultMsgUnicode);
-                                else if (fmt == "HTML" || fmt == "HTM") msg.Save(ms, SaveOptions.DefaultHtml);
-                                else if (fmt == "MHTML" || fmt == "MHT")
+                                var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeader | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
+                                msg.Save(ms, opts);
+                            }
+                            else if (fmt == "MBOX")
+                            {
+                                // Create From_ line and body
+                                using (var bodyMs = new MemoryStream())
                                 {
+                                    // Re-create eml body for mbox entry
+                                    SaveAsEmlWithRichFormatting(msg, bodyMs);
+
+                                    // The mbox separator line needs the asctime-style date in
+                                    // invariant culture. The body lines are not escaped for
+                                    // ">From ".
+                                    string fromLine = $"From {msg.SenderEmailAddress ?? msg.SenderName ?? "unknown"} {msg.ClientSubmitTime.ToString("ddd MMM dd HH:mm:ss yyyy", System.Globalization.CultureInfo.InvariantCulture)}\r\n";
+                                    byte[] fromBytes = Encoding.ASCII.GetBytes(fromLine);
+                                    ms.Write(fromBytes, 0, fromBytes.Length);
+                                    bodyMs.Position = 0;
+                                    bodyMs.CopyTo(ms);
+                                }
+                            }
+                            else if (fmt == "JSON")
+                            {
+                                var jsonObj = new
+                                {
+                                    Subject = msg.Subject,
+                                    From = msg.SenderEmailAddress ?? msg.SenderName,
+                                    To = msg.DisplayTo,
+                                    Date = msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss"),
+                                    Body = msg.Body
+                                };
+                                string jsonStr = JsonSerializer.Serialize(jsonObj, new JsonSerializerOptions { WriteIndented = true });
+                                byte[] jsonBytes = Encoding.UTF8.GetBytes(jsonStr);
+                                ms.Write(jsonBytes, 0, jsonBytes.Length);
+                            }
+                            else if (fmt == "CSV")
+                            {
+                                // Fields are wrapped in quotes, with embedded quotes doubled.
+                                // The Date field is left unquoted because it never contains
+                                // commas.
+                                Func<string, string> esc = val => val == null ? "" : $"\"{val.Replace("\"", "\"\"")}\"";
+                                string csvHeader = "Subject,From,To,Date,Body\n";
+                                string csvRow = csvHeader + $"{esc(msg.Subject)},{esc(msg.SenderEmailAddress ?? msg.SenderName)},{esc(msg.DisplayTo)},{msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss")},{esc(msg.Body)}";
+                                byte[] csvRowBytes = Encoding.UTF8.GetBytes(csvRow);
+                                ms.Write(csvRowBytes, 0, csvRowBytes.Length);
+                            }
+                            else if (fmt == "XML")
+                            {
+                                Func<string, string> escXml = val => (val ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
+                                string xmlStr = $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Email>\n  <Subject>{escXml(msg.Subject)}</Subject>\n  <From>{escXml(msg.SenderEmailAddress ?? msg.SenderName)}</From>\n  <To>{escXml(msg.DisplayTo)}</To>\n  <Date>{msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss")}</Date>\n  <Body>{escXml(msg.Body)}</Body>\n</Email>";
+                                byte[] xmlBytes = Encoding.UTF8.GetBytes(xmlStr);
+                                ms.Write(xmlBytes, 0, xmlBytes.Length);
+                            }
+                            else if (fmt == "TXT")
+                            {
+                                string txtStr = $"Subject: {msg.Subject}\r\nFrom: {msg.SenderEmailAddress ?? msg.SenderName}\r\nTo: {msg.DisplayTo}\r\nDate: {msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss")}\r\n\r\n{msg.Body}";
+                                byte[] txtBytes = Encoding.UTF8.GetBytes(txtStr);
+                                ms.Write(txtBytes, 0, txtBytes.Length);
+                            }
+                            else if (fmt == "RTF")
+                            {
+                                // This writes the RTF body if there is one, otherwise the
+                                // plain body. A .rtf file may therefore contain plain text.
+                                byte[] rtfBytes = Encoding.UTF8.GetBytes(msg.BodyRtf ?? msg.Body ?? "");
+                                ms.Write(rtfBytes, 0, rtfBytes.Length);
+                            }
+                            else if (fmt == "PDF" || fmt == "DOC" || fmt == "DOCX" || fmt == "TIFF")
+                            {
+                                using (var docMs = new MemoryStream())
+                                {
+                                    // Render the message as MHTML in memory and convert it with Aspose.Words
                                     var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeader | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
-                                    msg.Save(ms, opts);
-                                }
-                                else if (fmt == "MBOX")
-                                {
-                                    // Create From_ line and body
-                                    using (var bodyMs = new MemoryStream())
-                                    {
-                                        // Re-create eml body for mbox entry
-                                        SaveAsEmlWithRichFormatting(msg, bodyMs);
+                                    // The message is rendered as MHTML and reloaded with
+                                    // Aspose.Words. The resource callback controls how
+                                    // external resources referenced in the HTML are handled
+                                    // during loading.
+                                    msg.Save(docMs, opts);
+                                    docMs.Position = 0;
 
-                                        // The mbox separator line needs the asctime-style date in
-                                        // invariant culture. The body lines are not escaped for
-                                        // ">From ".
-                                        string fromLine = $"From {msg.SenderEmailAddress ?? msg.SenderName ?? "unknown"} {msg.ClientSubmitTime.ToString("ddd MMM dd HH:mm:ss yyyy", System.Globalization.CultureInfo.InvariantCulture)}\r\n";
-                                        byte[] fromBytes = Encoding.ASCII.GetBytes(fromLine);
-                                        ms.Write(fromBytes, 0, fromBytes.Length);
-                                        bodyMs.Position = 0;
-                                        bodyMs.CopyTo(ms);
-                                    }
-                                }
-                                else if (fmt == "JSON")
-                                {
-                                    var jsonObj = new
+                                    var loadOpts = new Aspose.Words.Loading.LoadOptions { LoadFormat = Aspose.Words.LoadFormat.Mhtml, ResourceLoadingCallback = new DummyResourceLoadingCallback() };
+                                    var doc = new Document(docMs, loadOpts);
+                                    SaveFormat saveFmt = fmt switch
                                     {
-                                        Subject = msg.Subject,
-                                        From = msg.SenderEmailAddress ?? msg.SenderName,
-                                        To = msg.DisplayTo,
-                                        Date = msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss"),
-                                        Body = msg.Body
+                                        "PDF" => SaveFormat.Pdf,
+                                        "DOC" => SaveFormat.Doc,
+                                        "DOCX" => SaveFormat.Docx,
+                                        "TIFF" => SaveFormat.Tiff,
+                                        _ => SaveFormat.Pdf
                                     };
-                                    string jsonStr = JsonSerializer.Serialize(jsonObj, new JsonSerializerOptions { WriteIndented = true });
-                                    byte[] jsonBytes = Encoding.UTF8.GetBytes(jsonStr);
-                                    ms.Write(jsonBytes, 0, jsonBytes.Length);
+                                    doc.Save(ms, saveFmt);
                                 }
-                                else if (fmt == "CSV")
-                                {
-                                    // Fields are wrapped in quotes, with embedded quotes doubled.
-                                    // The Date field is left unquoted because it never contains
-                                    // commas.
-                                    Func<string, string> esc = val => val == null ? "" : $"\"{val.Replace("\"", "\"\"")}\"";
-                                    string csvHeader = "Subject,From,To,Date,Body\n";
-                                    string csvRow = csvHeader + $"{esc(msg.Subject)},{esc(msg.SenderEmailAddress ?? msg.SenderName)},{esc(msg.DisplayTo)},{msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss")},{esc(msg.Body)}";
-                                    byte[] csvRowBytes = Encoding.UTF8.GetBytes(csvRow);
-                                    ms.Write(csvRowBytes, 0, csvRowBytes.Length);
-                                }
-                                else if (fmt == "XML")
-                                {
-                                    Func<string, string> escXml = val => (val ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
-                                    string xmlStr = $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Email>\n  <Subject>{escXml(msg.Subject)}</Subject>\n  <From>{escXml(msg.SenderEmailAddress ?? msg.SenderName)}</From>\n  <To>{escXml(msg.DisplayTo)}</To>\n  <Date>{msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss")}</Date>\n  <Body>{escXml(msg.Body)}</Body>\n</Email>";
-                                    byte[] xmlBytes = Encoding.UTF8.GetBytes(xmlStr);
-                                    ms.Write(xmlBytes, 0, xmlBytes.Length);
-                                }
-                                else if (fmt == "TXT")
-                                {
-                                    string txtStr = $"Subject: {msg.Subject}\r\nFrom: {msg.SenderEmailAddress ?? msg.SenderName}\r\nTo: {msg.DisplayTo}\r\nDate: {msg.ClientSubmitTime.ToString("yyyy-MM-dd HH:mm:ss")}\r\n\r\n{msg.Body}";
-                                    byte[] txtBytes = Encoding.UTF8.GetBytes(txtStr);
-                                    ms.Write(txtBytes, 0, txtBytes.Length);
-                                }
-                                else if (fmt == "RTF")
-                                {
-                                    // This writes the RTF body if there is one, otherwise the
-                                    // plain body. A .rtf file may therefore contain plain text.
-                                    byte[] rtfBytes = Encoding.UTF8.GetBytes(msg.BodyRtf ?? msg.Body ?? "");
-                                    ms.Write(rtfBytes, 0, rtfBytes.Length);
-                                }
-                                else if (fmt == "PDF" || fmt == "DOC" || fmt == "DOCX" || fmt == "TIFF")
-                                {
-                                    using (var docMs = new MemoryStream())
-                                    {
-                                        // Render the message as MHTML in memory and convert it with Aspose.Words
-                                        var opts = new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeader | MhtFormatOptions.HideExtraPrintHeader | MhtFormatOptions.RenderCalendarEvent | MhtFormatOptions.RenderVCardInfo };
-                                        // The message is rendered as MHTML and reloaded with
-                                        // Aspose.Words. The resource callback controls how
-                                        // external resources referenced in the HTML are handled
-                                        // during loading.
-                                        msg.Save(docMs, opts);
-                                        docMs.Position = 0;
+                            }
+                            else if (fmt == "ICS")
+                            {
+                                var cal = msg.ToMapiMessageItem() as MapiCalendar;
+                                if (cal != null) cal.Save(ms, Aspose.Email.Calendar.AppointmentSaveFormat.Ics);
+                            }
+                            else if (fmt == "VCF" || fmt == "VCARD")
+                            {
+                                var contact = msg.ToMapiMessageItem() as MapiContact;
+                                if (contact != null) contact.Save(ms, ContactSaveFormat.VCard);
+                            }
+                            else
+                            {
+                                msg.Save(ms, SaveOptions.DefaultMsgUnicode);
+                            }
 
-                                        var loadOpts = new Aspose.Words.Loading.LoadOptions { LoadFormat = Aspose.Words.LoadFormat.Mhtml, ResourceLoadingCallback = new DummyResourceLoadingCallback() };
-                                        var doc = new Document(docMs, loadOpts);
-                                        SaveFormat saveFmt = fmt switch
-                                        {
-                                            "PDF" => SaveFormat.Pdf,
-                                            "DOC" => SaveFormat.Doc,
-                                            "DOCX" => SaveFormat.Docx,
-                                            "TIFF" => SaveFormat.Tiff,
-                                            _ => SaveFormat.Pdf
-                                        };
-                                        doc.Save(ms, saveFmt);
-                                    }
-                                }
-                                else if (fmt == "ICS")
-                                {
-                                    var cal = msg.ToMapiMessageItem() as MapiCalendar;
-                                    if (cal != null) cal.Save(ms, Aspose.Email.Calendar.AppointmentSaveFormat.Ics);
-                                }
-                                else if (fmt == "VCF" || fmt == "VCARD")
-                                {
-                                    var contact = msg.ToMapiMessageItem() as MapiContact;
-                                    if (contact != null) contact.Save(ms, ContactSaveFormat.VCard);
-                                }
-                                else
-                                {
-                                    msg.Save(ms, SaveOptions.DefaultMsgUnicode);
-                                }
-
-                                ms.Position = 0;
+                            ms.Position = 0;
+                            using (var writer = archive.CreateEntry(fileInZipPath).Open())
+                            {
                                 ms.CopyTo(writer);
                             }
                         }

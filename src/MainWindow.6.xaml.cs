@@ -94,8 +94,9 @@ namespace PstConverter.Desktop {
                         // collapsed to the trailing name; the optional 16 to 36 hex-digit prefix
                         // and its dash are dropped too, so
                         // "/o=Org/ou=Grp/cn=Recipients/cn=0a1b2c3d4e5f6a7b-jdoe" becomes "jdoe".
-                        // The lazy match stops at the first "/cn=" that is followed by a name.
-                        htmlBody = Regex.Replace(htmlBody, @"\/o=[a-zA-Z0-9\-_ ()\/=]+?\/cn=(?:[a-fA-F0-9]{16,36}-)?([a-zA-Z0-9\-_.]+)", "$1", RegexOptions.IgnoreCase);
+                        // The lookahead lets the lazy match stop only at the last "/cn=" of the
+                        // path, so container names such as "cn=Recipients" are dropped too.
+                        htmlBody = Regex.Replace(htmlBody, @"\/o=[a-zA-Z0-9\-_ ()\/=]+?\/cn=(?:[a-fA-F0-9]{16,36}-)?([a-zA-Z0-9\-_.]+)(?![a-zA-Z0-9\-_.]*\/cn=)", "$1", RegexOptions.IgnoreCase);
                     }
 
                     // This runs even when htmlBody is empty, which gives a body that is only the

@@ -221,10 +221,10 @@ namespace PstConverter.Desktop
                             {
                                 var result = MessageBox.Show($"that the file already exist do you to replace it", "Confirm Replace", MessageBoxButton.YesNo, MessageBoxImage.Question);
                                 if (result == MessageBoxResult.No) return;
+                                // Agreeing to replace removes what is there first, so the old
+                                // export's files do not mix with the new ones.
+                                if (Directory.Exists(outputPath)) Directory.Delete(outputPath, true); else File.Delete(outputPath);
                             }
-                            // CreateDirectory does nothing if the folder already exists, so
-                            // agreeing to replace reuses the existing folder and leaves its files
-                            // in place.
                             Directory.CreateDirectory(outputPath);
                             selected = true;
                         }
@@ -399,11 +399,12 @@ namespace PstConverter.Desktop
                             return;
                         }
 
-                        // Close modal overlay and notify completion
+                        // Close modal overlay and notify completion. Close is called even before
+                        // the window has loaded, as a quick export finishes before that.
                         isProgrammaticClose = true;
                             Dispatcher.Invoke(() =>
                             {
-                                if (progressWin.IsLoaded) progressWin.Close();
+                                progressWin.Close();
                                 string finalPath = finalSplitSizeMb > 0 ? outputPath : outputPath;
                                 MessageBox.Show(finalSplitSizeMb > 0 ? 
                                     $"Export completed successfully!\n\nSplit files saved to:\n{Path.GetDirectoryName(outputPath) ?? outputPath}" : 
@@ -423,7 +424,7 @@ namespace PstConverter.Desktop
                             isProgrammaticClose = true;
                             Dispatcher.Invoke(() =>
                             {
-                                if (progressWin.IsLoaded) progressWin.Close();
+                                progressWin.Close();
                                 var toastMsg = System.Text.Json.JsonSerializer.Serialize(new { type = "TOAST", level = "error", text = "Export failed: " + ex.Message });
                                 webView.CoreWebView2.PostWebMessageAsString(toastMsg);
                             });

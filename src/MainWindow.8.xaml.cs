@@ -85,9 +85,6 @@ namespace PstConverter.Desktop
                         if (MessageBox.Show("that the file already exist do you to replace it", "Confirm Replace", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                             return;
                     }
-                    // This does nothing if the folder already exists, so a confirmed replace
-                    // writes into the existing folder without emptying it first.
-                    Directory.CreateDirectory(outputPath);
                     ready = true;
                 }
             }
@@ -98,6 +95,15 @@ namespace PstConverter.Desktop
             {
                 try
                 {
+                    // The export folder is made inside the try, so a folder that cannot be
+                    // replaced or made is reported below. A confirmed replace removes what is
+                    // there first, so the old export's files do not mix with the new ones.
+                    if (finalFormat.ToUpper() != "PST")
+                    {
+                        if (Directory.Exists(outputPath)) Directory.Delete(outputPath, true); else if (File.Exists(outputPath)) File.Delete(outputPath);
+                        Directory.CreateDirectory(outputPath);
+                    }
+
                     Window progressWin = new Window
                     {
                         Title = finalFormat.ToUpper() == "PST" ? "Converting File" : "Extracting Emails",
@@ -301,8 +307,9 @@ namespace PstConverter.Desktop
                             this.Dispatcher.Invoke(() =>
                             {
                                 // The window may already be closed by the user or by the licence
-                                // path. IsLoaded prevents closing it a second time.
-                                if (progressWin.IsLoaded) progressWin.Close();
+                                // path, where Close does nothing, or may not have loaded yet when
+                                // the worker ends quickly, and then it must still close.
+                                progressWin.Close();
                             });
 
                             // These fields are cleared only if they still belong to this run, so a

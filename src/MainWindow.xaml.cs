@@ -85,9 +85,9 @@ public partial class MainWindow : Window
                         name = Path.GetFileName(path),
                         path = path
                     });
-                    // This relies on CoreWebView2 having been initialized by InitializeAsync by
-                    // the time a file is dropped.
-                    webView.CoreWebView2.PostWebMessageAsJson(msg);
+                    // A file dropped while InitializeAsync is still starting the browser is only
+                    // remembered: there is no page yet to tell.
+                    webView.CoreWebView2?.PostWebMessageAsJson(msg);
                 }
             }
         }
