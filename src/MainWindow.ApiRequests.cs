@@ -123,8 +123,8 @@ public partial class MainWindow : Window
                         if (spMatch.Success) long.TryParse(spMatch.Groups[1].Value, out splitSizeMb);
 
                         bool skipDeleted = false;
-                        var skpDelMatch = System.Text.RegularExpressions.Regex.Match(new Uri(uri).Query, @"skipDeleted=([^&]+)");
-                        if (skpDelMatch.Success) bool.TryParse(skpDelMatch.Groups[1].Value, out skipDeleted);
+                        var skipDeletedMatch = System.Text.RegularExpressions.Regex.Match(new Uri(uri).Query, @"skipDeleted=([^&]+)");
+                        if (skipDeletedMatch.Success) bool.TryParse(skipDeletedMatch.Groups[1].Value, out skipDeleted);
 
                         bool excludeEmptyFolders = false;
                         var excludeEmptyMatch = System.Text.RegularExpressions.Regex.Match(new Uri(uri).Query, @"excludeEmptyFolders=([^&]+)");
@@ -277,12 +277,12 @@ public partial class MainWindow : Window
                                             {
                                                 try
                                                 {
-                                                    var prop = msg.Properties[Aspose.Email.Mapi.MapiPropertyTag.PR_START_DATE];
-                                                    if (prop != null) startDate = prop.GetDateTime();
-                                                    var prop2 = msg.Properties[Aspose.Email.Mapi.MapiPropertyTag.PR_END_DATE];
-                                                    if (prop2 != null) endDate = prop2.GetDateTime();
-                                                    var prop3 = msg.Properties[Aspose.Email.Mapi.MapiPropertyTag.PR_LOCATION];
-                                                    if (prop3 != null) location = prop3.GetString() ?? "";
+                                                    var startProp = msg.Properties[Aspose.Email.Mapi.MapiPropertyTag.PR_START_DATE];
+                                                    if (startProp != null) startDate = startProp.GetDateTime();
+                                                    var endProp = msg.Properties[Aspose.Email.Mapi.MapiPropertyTag.PR_END_DATE];
+                                                    if (endProp != null) endDate = endProp.GetDateTime();
+                                                    var locationProp = msg.Properties[Aspose.Email.Mapi.MapiPropertyTag.PR_LOCATION];
+                                                    if (locationProp != null) location = locationProp.GetString() ?? "";
                                                 }
                                                 catch { }
                                             }
@@ -299,11 +299,11 @@ public partial class MainWindow : Window
                                         object? contactPayload = null;
                                         if (isContact)
                                         {
-                                            var hackedTitle = contactInfo?.NameInfo?.DisplayName ?? msg.Subject ?? "";
+                                            var contactTitle = contactInfo?.NameInfo?.DisplayName ?? msg.Subject ?? "";
 
                                             contactPayload = new
                                             {
-                                                displayName = CleanExchangeAddress(hackedTitle),
+                                                displayName = CleanExchangeAddress(contactTitle),
                                                 firstName = CleanExchangeAddress(contactInfo?.NameInfo?.GivenName ?? ""),
                                                 lastName = CleanExchangeAddress(contactInfo?.NameInfo?.Surname ?? ""),
                                                 email1 = CleanExchangeAddress(contactInfo?.ElectronicAddresses?.Email1?.EmailAddress ?? ""),

@@ -701,8 +701,8 @@ namespace PstConverter.Desktop
                             // store root if none is found.
                             if (id == "root" || id == "root-file")
                             {
-                                var rootItems = GetBestRootFolder(ost) ?? ost.RootFolder;
-                                if (rootItems != null) foldersToMigrate.Add(rootItems);
+                                var rootFolder = GetBestRootFolder(ost) ?? ost.RootFolder;
+                                if (rootFolder != null) foldersToMigrate.Add(rootFolder);
                             }
                             else
                             {
