@@ -198,7 +198,7 @@ public partial class MainWindow : Window
                             _finalTargetEntryIds = targetEntryIds;
                             _finalLocalPath = localPath;
 
-                            base.Dispatcher.Invoke(() => StartConversion());
+                            Dispatcher.Invoke(() => StartConversion());
                             
                             string resp = "{\"status\":\"Ready\",\"isConverted\":true,\"downloadUrl\":\"https://appapi.local/api/noop\"}";
                             e.Response = env.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(resp)), 200, "OK", "Content-Type: application/json\r\nAccess-Control-Allow-Origin: *");
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
 
                         if (string.IsNullOrEmpty(decodedPath) || !File.Exists(decodedPath))
                         {
-                            base.Dispatcher.Invoke(() =>
+                            Dispatcher.Invoke(() =>
                             {
                                 var dlg = new Microsoft.Win32.OpenFileDialog
                                 {
@@ -512,14 +512,14 @@ public partial class MainWindow : Window
                                             body = System.Text.Json.JsonSerializer.Serialize(new { subFolder = "Root", totalMessages = 0, items = new object[] { } });
                                         }
                                     }
-                                    base.Dispatcher.Invoke(() =>
+                                    Dispatcher.Invoke(() =>
                                     {
                                         e.Response = env.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(body)), 200, "OK", "Content-Type: application/json\r\nAccess-Control-Allow-Origin: *");
                                     });
                                 }
                                 catch (Exception ex)
                                 {
-                                    base.Dispatcher.Invoke(() =>
+                                    Dispatcher.Invoke(() =>
                                     {
                                         string err = "{\"error\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(ex.Message) + "\"}";
                                         e.Response = env.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(err)), 500, "Internal Server Error", "Content-Type: application/json\r\nAccess-Control-Allow-Origin: *");
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
                                 }
                                 finally
                                 {
-                                    base.Dispatcher.Invoke(() => deferral.Complete());
+                                    Dispatcher.Invoke(() => deferral.Complete());
                                 }
                             });
                             return;

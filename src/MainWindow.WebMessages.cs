@@ -11,9 +11,6 @@ using System.Windows.Controls;
 
 namespace PstConverter.Desktop
 {
-    /// <summary>
-    /// Interaction logic for MainWindow.xaml
-    /// </summary>
     public partial class MainWindow : Window
     {
         private void OnDownloadStarting(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DownloadStartingEventArgs e)
@@ -290,7 +287,7 @@ namespace PstConverter.Desktop
                             {
                                 MessageBox.Show(this, "File Selection Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             }
-                        }), Array.Empty<object>());
+                        }));
                     }
                     else if (type == "SELECT_FOLDER")
                     {

@@ -27,9 +27,6 @@ using Path = System.IO.Path;
 
 namespace PstConverter.Desktop
 {
-    /// <summary>
-    /// Interaction logic for MainWindow.xaml
-    /// </summary>
     public partial class MainWindow : Window
     {
         /// <summary>
