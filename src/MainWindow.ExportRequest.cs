@@ -238,7 +238,7 @@ namespace PstConverter.Desktop
                     // Show modal progress animation overlay
                     var progressWin = new Window
                     {
-                        Title = finalFormat.ToUpper() == "PST" ? "Solrevo OST Viewer" : "Solrevo OST Viewer",
+                        Title = "Solrevo OST Viewer",
                         Width = 400,
                         Height = 150,
                         Icon = new BitmapImage(new Uri("pack://application:,,,/favicon gradient.png")),
@@ -405,10 +405,9 @@ namespace PstConverter.Desktop
                             Dispatcher.Invoke(() =>
                             {
                                 progressWin.Close();
-                                string finalPath = finalSplitSizeMb > 0 ? outputPath : outputPath;
                                 MessageBox.Show(finalSplitSizeMb > 0 ? 
                                     $"Export completed successfully!\n\nSplit files saved to:\n{Path.GetDirectoryName(outputPath) ?? outputPath}" : 
-                                    $"Export completed successfully!\n\nFile saved to:\n{finalPath}", "Solrevo OST Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
+                                    $"Export completed successfully!\n\nFile saved to:\n{outputPath}", "Solrevo OST Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
                                 
                                 // For a PST this opens the folder that holds the file; for other
                                 // formats it opens the folder above the export folder.
